@@ -1,0 +1,37 @@
+using System.Windows;
+using System.Web;
+using OneDriveForBusiness.Utilities;
+
+namespace OneDriveForBusiness.Windows
+{
+    public partial class LoginWindow
+    {
+        public string AuthorizationCode
+        {
+            get;
+            private set;
+        }
+
+        public LoginWindow()
+        {
+            Title = Properties.Resources.LoginWindowTitle;
+            InitializeComponent();
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            Browser.Navigate(Endpoints.LoginUrl);
+        }
+
+        private void OnNavigating(object sender, System.Windows.Navigation.NavigatingCancelEventArgs e)
+        {
+            var redirUrl = e.Uri.ToString();
+            if (redirUrl.StartsWith("https://localhost:44315/"))
+            {
+                var query = HttpUtility.ParseQueryString(redirUrl);
+                AuthorizationCode = query["https://localhost:44315/?code"];
+                Close();
+            }
+        }
+    }
+}
