@@ -28,9 +28,9 @@ namespace OneDriveForBusiness.Authentication
         {
             _context = context;
 
-            PublicClientApp = PublicClientApplicationBuilder.Create("YOUR_CLIENT_ID")
+            PublicClientApp = PublicClientApplicationBuilder.Create(Constants.ClientId)
                 .WithAuthority(LoginInstance + Tenant, true)
-                .WithRedirectUri("https://localhost:44315/")
+                .WithRedirectUri(Constants.RedirectUrl)
                 .Build();
 
             TokenCacheHelper.EnableSerialization(PublicClientApp.UserTokenCache);
@@ -125,7 +125,7 @@ namespace OneDriveForBusiness.Authentication
                 {
                     try
                     {
-                        var graphResponse = await _requestHelper.SendGetRequestAsync("https://graph.microsoft.com/v1.0/me");
+                        var graphResponse = await _requestHelper.SendGetRequestAsync(Endpoints.CurrentUserEndpoint);
                         PreferencesManager.Prefs.UserEmail = JObject.Parse(graphResponse)["mail"].ToString();
                         PreferencesManager.Write();
                     }

@@ -32,7 +32,7 @@ namespace OneDriveForBusiness.FileManagement
         private async Task<FileSystemFolderViewModel> GetOneDriveHierarchyAsync()
         {
             var requestHelper = _authManager.GetAuthenticatedRequestHelper();
-            var graphResponse = await requestHelper.SendGetRequestAsync("https://graph.microsoft.com/v1.0/me/drive/root");
+            var graphResponse = await requestHelper.SendGetRequestAsync(Utilities.Endpoints.RootDriveEndpoint);
             if (!string.IsNullOrEmpty(graphResponse))
             {
                 var rootFolder = OneDriveFile.CreateFileObjectFromJson(graphResponse, out bool expandable);

@@ -1,3 +1,5 @@
+using System;
+
 namespace OneDriveForBusiness.Utilities
 {
     static class Endpoints
@@ -12,20 +14,25 @@ namespace OneDriveForBusiness.Utilities
                                                  $"&prompt=consent";
         #endregion
 
+        #region Graph
+        // every Graph address starts here; the setting ONEDRIVE_GRAPH_ROOT (an environment variable) can point it at another server
+        private static string GraphRoot => Environment.GetEnvironmentVariable("ONEDRIVE_GRAPH_ROOT") ?? "https://graph.microsoft.com/v1.0";
+        #endregion
+
         #region User
-        public const string CurrentUserEndpoint = "https://graph.microsoft.com/v1.0/me";
+        public static string CurrentUserEndpoint => $"{GraphRoot}/me";
         #endregion
 
         #region Drives
-        public const string RootDriveEndpoint = "https://graph.microsoft.com/v1.0/me/drive/root";
-        public static string DriveChildrenByIdEndpoint(string id) => $"https://graph.microsoft.com/v1.0/me/drive/items/{id}/children";
+        public static string RootDriveEndpoint => $"{GraphRoot}/me/drive/root";
+        public static string DriveChildrenByIdEndpoint(string id) => $"{GraphRoot}/me/drive/items/{id}/children";
         #endregion
 
         #region File
-        public static string DriveFileByIdEndpoint(string id) => $"https://graph.microsoft.com/v1.0/me/drive/items/{id}";
-        public static string DriveFileByNameEndpoint(string folderId, string fileName) => $"https://graph.microsoft.com/v1.0/me/drive/items/{folderId}:/{fileName}";
-        public static string CreateUploadSessionEndpoint(string folderId, string fileName) => $"https://graph.microsoft.com/v1.0/me/drive/items/{folderId}:/{fileName}:/createUploadSession";
-        public static string DownloadFileEndpoint(string id) => $"https://graph.microsoft.com/v1.0/me/drive/items/{id}/content";
+        public static string DriveFileByIdEndpoint(string id) => $"{GraphRoot}/me/drive/items/{id}";
+        public static string DriveFileByNameEndpoint(string folderId, string fileName) => $"{GraphRoot}/me/drive/items/{folderId}:/{fileName}";
+        public static string CreateUploadSessionEndpoint(string folderId, string fileName) => $"{GraphRoot}/me/drive/items/{folderId}:/{fileName}:/createUploadSession";
+        public static string DownloadFileEndpoint(string id) => $"{GraphRoot}/me/drive/items/{id}/content";
         #endregion
     }
 }
