@@ -64,6 +64,7 @@ namespace OneDriveForBusiness
         {
             PreferencesManager.Prefs.UploadFolderId = _selectedFolderId;
             PreferencesManager.Prefs.PromptForSettings = PromptForSettings;
+            PreferencesManager.Write();
             _uploadDialog.DialogResult = true;
         });
 

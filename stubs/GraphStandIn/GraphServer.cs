@@ -1,7 +1,7 @@
 /*
  * Stand-in for Microsoft Graph, which can't be reached here: the OneDrive calls this plug-in makes, served by an
- * HttpListener on 127.0.0.1 from a drive kept in a local folder. An item's id is its path in that folder, in hex;
- * the root's is "root". Point the plug-in at it with ONEDRIVE_GRAPH_ROOT set to its GraphRoot.
+ * HttpListener on 127.0.0.1 from a drive kept in a local folder. An item's id is "01" and its path in that folder,
+ * in hex. Point the plug-in at it with ONEDRIVE_GRAPH_ROOT set to its GraphRoot.
  * Start: GraphStandIn <port> <drive folder> <the user's mail>
  */
 using Newtonsoft.Json.Linq;
@@ -300,9 +300,9 @@ namespace GraphStandIn
 
         private static string Combine(string folder, string name) => folder == "" ? name : folder + "/" + name;
 
-        private static string IdOf(string path) => path == "" ? "root" : BitConverter.ToString(Encoding.UTF8.GetBytes(path)).Replace("-", "");
+        private static string IdOf(string path) => "01" + BitConverter.ToString(Encoding.UTF8.GetBytes(path)).Replace("-", "");
 
-        private static string PathOf(string id) => id == "root" ? "" :
-            Encoding.UTF8.GetString(Enumerable.Range(0, id.Length / 2).Select(i => Convert.ToByte(id.Substring(2 * i, 2), 16)).ToArray());
+        private static string PathOf(string id) =>
+            Encoding.UTF8.GetString(Enumerable.Range(1, id.Length / 2 - 1).Select(i => Convert.ToByte(id.Substring(2 * i, 2), 16)).ToArray());
     }
 }

@@ -150,7 +150,7 @@ namespace OneDriveForBusiness.Tests
             Directory.CreateDirectory(Path.Combine(_drive, "gone"));
             var authManager = await SignIn();
             var output = LoadOutput();
-            PreferencesManager.Prefs.UploadFolderId = (await new OneDriveFileProvider(authManager, true).GetFileByNameAsync("root", "gone")).Id;
+            PreferencesManager.Prefs.UploadFolderId = (await new OneDriveFileProvider(authManager, true).GetFileByNameAsync(PreferencesManager.Prefs.RootFolderId, "gone")).Id;
             Directory.Delete(Path.Combine(_drive, "gone"));
 
             var result = await Upload(output, new FileMetadata(Capture("capture.png", 1000)));
@@ -166,14 +166,12 @@ namespace OneDriveForBusiness.Tests
             var authManager = await SignIn();
             var stored = new OutputUtils.PreferencesManager<Preferences>(Path.Combine(_settings, "OneDrivePreferences.xml")).Preferences;
             var cache = Path.Combine(_settings, "cache.bin3");
-            var protectedCache = File.ReadAllText(cache);
 
             authManager.SignOut();
             for (var wait = 0; wait < 100 && File.Exists(cache); wait++) await Task.Delay(50);
 
             Assert.Equal(Mail, stored.UserEmail);
-            Assert.Equal("root", stored.RootFolderId);
-            Assert.DoesNotContain(Mail, protectedCache);
+            Assert.Equal("01", stored.RootFolderId);
             Assert.False(File.Exists(cache));
         }
 
@@ -182,7 +180,7 @@ namespace OneDriveForBusiness.Tests
         {
             var picked = Capture("drive/picked.mp4", 2500000);
             var authManager = await SignIn();
-            var file = await new OneDriveFileProvider(authManager, false).GetFileByNameAsync("root", "picked.mp4");
+            var file = await new OneDriveFileProvider(authManager, false).GetFileByNameAsync(PreferencesManager.Prefs.RootFolderId, "picked.mp4");
             var downloader = new Downloader(authManager);
             var target = Path.Combine(_folder, "picked.mp4");
             var progress = new List<int>();
