@@ -62,6 +62,7 @@ namespace OneDriveForBusiness.Import
             var downloader = new Downloader(_authManager);
             for (var idx = 0; idx < files.Count && !cancelSource.IsCancellationRequested; idx++)
             {
+                progressBar.MainLabel.Text = files[idx].Name;
                 progressBar.UpdateCountLabel(idx + 1);
                 progressBar.ReportProgress(0);
 
