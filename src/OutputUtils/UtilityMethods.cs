@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Navigation;
 
 namespace OutputUtils
@@ -15,7 +14,7 @@ namespace OutputUtils
         {
             IntPtr optionPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(int)));
             Marshal.StructureToPtr(3, optionPtr, true);
-            NativeMethods.InternetSetOption(new WindowInteropHelper(window).Handle, 81, optionPtr, 4);
+            NativeMethods.InternetSetOption(IntPtr.Zero, 81, optionPtr, 4); // a process-wide option: no handle
             Marshal.FreeCoTaskMem(optionPtr);
         }
 

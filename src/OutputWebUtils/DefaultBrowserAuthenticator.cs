@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security;
@@ -18,6 +18,7 @@ namespace OutputWebUtils
         {
             public const int ReceiveBufferSize = 1024;
             public byte[] ReceiveBuffer { get; } = new byte[ReceiveBufferSize];
+            public MemoryStream Received { get; } = new MemoryStream();
             public Socket Listener { get; set; }
             public Socket Worker { get; set; }
         }
@@ -30,6 +31,7 @@ namespace OutputWebUtils
         private Thread _authorizeThread;
         private CancellationTokenSource _cancelToken;
         public string AuthParams { get; private set; }
+        public SocketException ListenerError { get; private set; }
         public bool SignInSuccess => AuthParams.Contains(_authSuccessMarker) && _cancelToken?.IsCancellationRequested != true;  // success redirect URI
 
         private readonly AutoResetEvent _acceptCallbackCompleteEvent = new AutoResetEvent(false);
@@ -51,6 +53,7 @@ namespace OutputWebUtils
         public Thread SignInAsync(Uri requestUrl)
         {
             AuthParams = string.Empty;
+            ListenerError = null;
             CancelSignIn(); //If we're multiple tries in, cancel the previous attempt.
 
             _cancelToken?.Dispose();
@@ -73,9 +76,10 @@ namespace OutputWebUtils
 
         private void StartListening()
         {
+            Socket listener = null;
             try
             {
-                var listener = new Socket(_ipEndPoint.Address.AddressFamily, SocketType.Stream, ProtocolType.IP);
+                listener = new Socket(_ipEndPoint.Address.AddressFamily, SocketType.Stream, ProtocolType.IP);
 
                 // Associate a local endpoint with the socket.
                 listener.Bind(_ipEndPoint);
@@ -101,9 +105,11 @@ namespace OutputWebUtils
                     _acceptCallbackCompleteEvent.WaitOne();
                 }
             }
-            catch (SocketException)
+            catch (SocketException ex)
             {
-                // expected behavior when being terminated
+                // the port could not be bound or listened on: sign-in fails, and the caller finds why in ListenerError
+                ListenerError = ex;
+                listener?.Close();
             }
             catch (ObjectDisposedException)
             {
@@ -156,8 +162,16 @@ namespace OutputWebUtils
             try
             {
                 int receivedDataLength = worker.EndReceive(ar);
+                socketBundle.Received.Write(socketBundle.ReceiveBuffer, 0, receivedDataLength);
 
-                var charBuffer = Encoding.UTF8.GetString(socketBundle.ReceiveBuffer, 0, receivedDataLength);
+                var charBuffer = Encoding.UTF8.GetString(socketBundle.Received.ToArray());
+
+                // The request may arrive in several pieces: read on until the blank line that ends its headers.
+                if (receivedDataLength > 0 && !charBuffer.Contains("\r\n\r\n"))
+                {
+                    worker.BeginReceive(socketBundle.ReceiveBuffer, 0, SocketBundle.ReceiveBufferSize, SocketFlags.None, AsyncReceiveCallback, socketBundle);
+                    return;
+                }
 
                 AuthParams = FormatBuffer(charBuffer);
 
@@ -215,7 +229,7 @@ namespace OutputWebUtils
         {
             var httpResponse = "HTTP/1.1 200 Okay\r\n" +
                 "Content-Type: text/html; charset=UTF-8 \r\n\r\n" +
-                $"{String.Format(CultureInfo.CurrentCulture, html)}";
+                html;
 
             var byteToSend = Encoding.UTF8.GetBytes(httpResponse);
 

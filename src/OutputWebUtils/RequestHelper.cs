@@ -51,7 +51,7 @@ namespace OutputWebUtils
             _client?.Dispose();
         }
 
-        private readonly List<Task> _activeRequests = new List<Task>();
+        private readonly List<Func<Task<HttpResponseMessage>>> _activeRequests = new List<Func<Task<HttpResponseMessage>>>();
         private readonly object _activeRequestsLock = new object();
         private readonly ManualResetEvent _requestsAllFinishedSignal = new ManualResetEvent(false);
 
@@ -68,33 +68,36 @@ namespace OutputWebUtils
             _client.DefaultRequestHeaders.Authorization = null;
         }
 
-        private async Task<HttpResponseMessage> DoRequestAsync(Task<HttpResponseMessage> request)
+        private async Task<HttpResponseMessage> DoRequestAsync(Func<Task<HttpResponseMessage>> request)
         {
-            _requestsAllFinishedSignal.Reset();
-
             lock (_activeRequestsLock)
             {
+                _requestsAllFinishedSignal.Reset();
                 _activeRequests.Add(request);
             }
 
-            var response = await WebRequestRetryer.DoRequestAsync(request, _cancellationTokenSource.Token);
-
-            lock (_activeRequestsLock)
+            try
             {
-                _activeRequests.Remove(request);
-                if (_activeRequests.Count == 0)
+                return await WebRequestRetryer.DoRequestAsync(request, _cancellationTokenSource.Token);
+            }
+            finally
+            {
+                lock (_activeRequestsLock)
                 {
-                    _requestsAllFinishedSignal.Set();
+                    _activeRequests.Remove(request);
+                    if (_activeRequests.Count == 0)
+                    {
+                        _requestsAllFinishedSignal.Set();
+                    }
                 }
             }
-            return response;
         }
 
         public async Task<string> SendPostRequestAsync(string endpoint, HttpContent content)
         {
             if (_disposed) return string.Empty;
 
-            var responseMessage = await DoRequestAsync(_client.PostAsync(endpoint, content, _cancellationTokenSource.Token));
+            var responseMessage = await DoRequestAsync(() => _client.PostAsync(endpoint, content, _cancellationTokenSource.Token));
             if (responseMessage?.IsSuccessStatusCode == true)
             {
                 return await responseMessage.Content.ReadAsStringAsync();
@@ -105,14 +108,14 @@ namespace OutputWebUtils
         public async Task<HttpResponseMessage> SendGetRequestResponseMessageAsync(string endpoint)
         {
             if (_disposed) return null;
-            return await DoRequestAsync(_client.GetAsync(endpoint, _cancellationTokenSource.Token));
+            return await DoRequestAsync(() => _client.GetAsync(endpoint, _cancellationTokenSource.Token));
         }
 
         public async Task<string> SendGetRequestAsync(string endpoint)
         {
             if (_disposed) return string.Empty;
 
-            var responseMessage = await DoRequestAsync(_client.GetAsync(endpoint, _cancellationTokenSource.Token));
+            var responseMessage = await DoRequestAsync(() => _client.GetAsync(endpoint, _cancellationTokenSource.Token));
             if (responseMessage?.IsSuccessStatusCode == true)
             {
                 return await responseMessage.Content.ReadAsStringAsync();
@@ -126,12 +129,11 @@ namespace OutputWebUtils
         {
             if (_disposed) return string.Empty;
 
-            var content = new ByteArrayContent(bytes)
+            // a new content for each try: the client disposes the one it has sent
+            var responseMessage = await DoRequestAsync(() => _client.PutAsync(endpoint, new ByteArrayContent(bytes)
             {
                 Headers = { ContentRange = new ContentRangeHeaderValue(from, to, total) }
-            };
-
-            var responseMessage = await DoRequestAsync(_client.PutAsync(endpoint, content, _cancellationTokenSource.Token));
+            }, _cancellationTokenSource.Token));
             if (responseMessage?.IsSuccessStatusCode == true)
             {
                 return await responseMessage.Content.ReadAsStringAsync();
@@ -143,16 +145,18 @@ namespace OutputWebUtils
         {
             if (_disposed) return;
 
-            await DoRequestAsync(_client.DeleteAsync(endpoint, _cancellationTokenSource.Token));
+            await DoRequestAsync(() => _client.DeleteAsync(endpoint, _cancellationTokenSource.Token));
         }
 
         public async Task<Stream> DownloadFileAsync(string endpoint, long from, long to)
         {
             if (_disposed) return null;
 
-            _client.DefaultRequestHeaders.Range = new RangeHeaderValue(from, to);
-            var response = await DoRequestAsync(_client.GetAsync(endpoint, _cancellationTokenSource.Token));
-            _client.DefaultRequestHeaders.Range = null;
+            // the range goes on this request alone, not on the client that other requests share
+            var response = await DoRequestAsync(() => _client.SendAsync(new HttpRequestMessage(HttpMethod.Get, endpoint)
+            {
+                Headers = { Range = new RangeHeaderValue(from, to) }
+            }, _cancellationTokenSource.Token));
 
             if (response?.IsSuccessStatusCode == true)
             {

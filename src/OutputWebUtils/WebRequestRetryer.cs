@@ -32,7 +32,7 @@ namespace OutputWebUtils
 
         /// <summary>
         /// Async Wrapper for DoRequestAsync, which uses Func argument rather than a Task arguement.
-        /// This allows the retry system to create a new HttpResponseMessage for each retry.
+        /// The task is made once, so every retry awaits the same result; pass a Func to have the request made anew for each retry.
         /// </summary>
         /// <param name="request">The web request to be made.</param>
         /// <param name="cancelToken">Cancellation Token the retries will watch to stop waiting.</param>
@@ -50,7 +50,7 @@ namespace OutputWebUtils
         /// <param name="request">A function that will make an asyncronous web request, and return an HttpResponse.</param>
         /// <param name="cancelToken">Cancellation Token the retries will watch to stop waiting.</param>
         /// <returns>An HttpResponseMessage from the server.</returns>
-        private static async Task<HttpResponseMessage> DoRequestAsync(Func<Task<HttpResponseMessage>> request, CancellationToken cancelToken)
+        public static async Task<HttpResponseMessage> DoRequestAsync(Func<Task<HttpResponseMessage>> request, CancellationToken cancelToken)
         {
             for (int tries = 0; tries < MaxRetries; ++tries)
             {
@@ -70,7 +70,7 @@ namespace OutputWebUtils
                     // So, the master thread doesn't need any help zeroing the number out.
                     if (!isLastTry)
                     {                        
-                        await Task.Delay((int)((1 << tries) * 1000 + new Random().Next(1001)), cancelToken); // times in ms.
+                        await Task.Delay((int)((1 << tries) * 1000 + new Random().Next(1001)), cancelToken).ContinueWith(delay => { }); // times in ms. A cancelled wait ends in the null return below.
                     }
                 }
                 catch (TaskCanceledException)
@@ -78,7 +78,7 @@ namespace OutputWebUtils
                     // User can request cancel.
                     if (!(cancelToken.IsCancellationRequested || isLastTry))
                     {
-                        await Task.Delay((int)((1 << tries) * 1000 + new Random().Next(1001)), cancelToken);
+                        await Task.Delay((int)((1 << tries) * 1000 + new Random().Next(1001)), cancelToken).ContinueWith(delay => { });
                     }
                 }
                 catch 
@@ -104,6 +104,10 @@ namespace OutputWebUtils
                     }
                     else
                     {
+                        if (_masterThreadId == Thread.CurrentThread.ManagedThreadId)
+                        {
+                            _masterThreadId = -1; // the next failure asks the user again
+                        }
                         return null; //Give Up! I'm not even deadlocked!
                     }
                 }

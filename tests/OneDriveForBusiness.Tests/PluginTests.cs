@@ -28,7 +28,7 @@ namespace OneDriveForBusiness.Tests
         private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         private readonly string _drive;
         private readonly string _settings;
-        private readonly GraphServer _server;
+        private GraphServer _server;
         private readonly List<int> _progress = new List<int>();
         private readonly CancellationTokenSource _cancel = new CancellationTokenSource();
         private bool _cancelOnProgress;
@@ -167,8 +167,7 @@ namespace OneDriveForBusiness.Tests
             var stored = new OutputUtils.PreferencesManager<Preferences>(Path.Combine(_settings, "OneDrivePreferences.xml")).Preferences;
             var cache = Path.Combine(_settings, "cache.bin3");
 
-            authManager.SignOut();
-            for (var wait = 0; wait < 100 && File.Exists(cache); wait++) await Task.Delay(50);
+            await authManager.SignOut();
 
             Assert.Equal(Mail, stored.UserEmail);
             Assert.Equal("01", stored.RootFolderId);
@@ -192,6 +191,13 @@ namespace OneDriveForBusiness.Tests
             File.Delete(target);
             Assert.False(await downloader.Download(file.Id, target, p => _cancel.Cancel(), _cancel.Token));
             Assert.False(File.Exists(target));
+
+            // the server is down at the first request and back within the retry's wait
+            var port = new Uri(_server.GraphRoot).Port;
+            _server.Dispose();
+            _ = Task.Delay(300).ContinueWith(t => (_server = new GraphServer(port, _drive, Mail)).Start());
+            Assert.True(await downloader.Download(file.Id, target, p => { }, CancellationToken.None));
+            Assert.Equal(File.ReadAllBytes(picked), File.ReadAllBytes(target));
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace OneDriveForBusiness.Authentication
             _athenticatedRequestHelper?.Dispose();
         }
 
-        public async void SignOut()
+        public async Task SignOut()
         {
             var accounts = await PublicClientApp.GetAccountsAsync();
             if (accounts.Any())

@@ -46,7 +46,7 @@ namespace OneDriveForBusiness.FileManagement
                     AddChildrenToFolder(rootFolder, childrenCollection);
 
                     // also load first level of children
-                    rootFolder.Items?.Cast<OneDriveFile>().ToList().ForEach(LoadChildItemsAsync);
+                    rootFolder.Items?.Where(x => x.IsFolderType).Cast<OneDriveFile>().ToList().ForEach(LoadChildItemsAsync);
                 }
 
                 return rootFolder;
@@ -98,16 +98,18 @@ namespace OneDriveForBusiness.FileManagement
         {
             folder.IsLoadingChildren = true;
 
-            folder.Items.Add(new OneDriveFile(Resources.LoadingFoldersTempString, "") {IsLoadingPlaceholder = true, Type = FileSystemFolderViewModel.FileType.File});
+            var placeholder = new OneDriveFile(Resources.LoadingFoldersTempString, "") {IsLoadingPlaceholder = true, Type = FileSystemFolderViewModel.FileType.File};
+            folder.Items.Add(placeholder);
 
             var items = await _authManager.GetAuthenticatedRequestHelper().SendGetRequestAsync(Utilities.Endpoints.DriveChildrenByIdEndpoint(folder.Id));
+            folder.Items.Remove(placeholder);
             if (!string.IsNullOrEmpty(items))
             {
                 AddChildrenToFolder(folder, items);
-
-                folder.IsLoadingChildren = false;
-                folder.OnChildrenLoaded();
             }
+
+            folder.IsLoadingChildren = false;
+            folder.OnChildrenLoaded();
         }
 
         private void AddChildrenToFolder(OneDriveFile parent, string childrenJson)

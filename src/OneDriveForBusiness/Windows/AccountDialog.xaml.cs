@@ -17,11 +17,11 @@ namespace OneDriveForBusiness.Windows
             UsernameLabel.Text = PreferencesManager.Prefs.UserEmail;
         }
 
-        private void SignOutButtonClicked(object sender, RoutedEventArgs e)
+        private async void SignOutButtonClicked(object sender, RoutedEventArgs e)
         {
             PreferencesManager.Reset();
+            await _authManager.SignOut(); // done before the account form signs in again
             DialogResult = true;
-            _authManager.SignOut();            
         }
     }
 }
