@@ -86,11 +86,9 @@ namespace OneDriveForBusiness.Authentication
                 authResult = await app.AcquireTokenSilent(_scopes, firstAccount)
                     .ExecuteAsync();
             }
-            catch (MsalUiRequiredException ex)
+            catch (MsalUiRequiredException)
             {
                 // A MsalUiRequiredException happened on AcquireTokenSilentAsync. This indicates you need to call AcquireTokenAsync to acquire a token
-                _ = ex;
-
                 try
                 {
                     authResult = await app.AcquireTokenInteractive(_scopes)

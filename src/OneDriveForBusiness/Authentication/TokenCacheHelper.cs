@@ -30,9 +30,8 @@ namespace OneDriveForBusiness.Authentication
             {
                 File.Delete(_cacheFilePath);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                _ = ex;
             }
         }
 
@@ -51,9 +50,8 @@ namespace OneDriveForBusiness.Authentication
                         ? ProtectedData.Unprotect(File.ReadAllBytes(_cacheFilePath), null, DataProtectionScope.CurrentUser)
                         : null);
                 }
-                catch (CryptographicException ex)
+                catch (CryptographicException)
                 {
-                    _ = ex;
                 }
             }
         }
