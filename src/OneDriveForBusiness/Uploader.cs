@@ -47,10 +47,10 @@ namespace OneDriveForBusiness
                             break;
 
                         int currChunkSize = (int)Math.Min(maxChunkSize, stream.Length - stream.Position);
-                        var chunkBufffer = new byte[currChunkSize];
-                        var readBytes = stream.Read(chunkBufffer, 0, currChunkSize);
+                        var chunkBuffer = new byte[currChunkSize];
+                        var readBytes = stream.Read(chunkBuffer, 0, currChunkSize);
 
-                        response = await requestHelper.SendPutRequestAsync(uploadUrl, chunkBufffer, totalReadBytes, totalReadBytes + readBytes - 1, numBytes);
+                        response = await requestHelper.SendPutRequestAsync(uploadUrl, chunkBuffer, totalReadBytes, totalReadBytes + readBytes - 1, numBytes);
                         if (string.IsNullOrEmpty(response))
                             break;
 

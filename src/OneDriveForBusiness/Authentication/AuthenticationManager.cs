@@ -17,7 +17,7 @@ namespace OneDriveForBusiness.Authentication
         public string AccessToken { get; private set; }
 
         private readonly OutputWebUtils.RequestHelper _requestHelper = new OutputWebUtils.RequestHelper();
-        private readonly OutputWebUtils.RequestHelper _athenticatedRequestHelper = new OutputWebUtils.RequestHelper();
+        private readonly OutputWebUtils.RequestHelper _authenticatedRequestHelper = new OutputWebUtils.RequestHelper();
         private readonly string[] _scopes = {"user.read"};
 
         private const string Tenant = "common";
@@ -39,7 +39,7 @@ namespace OneDriveForBusiness.Authentication
         public void Dispose()
         {
             _requestHelper?.Dispose();
-            _athenticatedRequestHelper?.Dispose();
+            _authenticatedRequestHelper?.Dispose();
         }
 
         public async Task SignOut()
@@ -157,9 +157,9 @@ namespace OneDriveForBusiness.Authentication
         public OutputWebUtils.RequestHelper GetAuthenticatedRequestHelper()
         {
             // we need to use a different instance of request helper than the one used before signing on, otherwise requests fail
-            _athenticatedRequestHelper.AuthenticateRequests(AccessToken);
+            _authenticatedRequestHelper.AuthenticateRequests(AccessToken);
 
-            return _athenticatedRequestHelper;
+            return _authenticatedRequestHelper;
         }
     }
 }
