@@ -155,7 +155,7 @@ namespace OneDriveForBusiness.FileManagement
 
             if (!string.IsNullOrEmpty(graphResponse))
             {
-                return OneDriveFile.CreateFileObjectFromJson(graphResponse, out bool isFolderType);
+                return OneDriveFile.CreateFileObjectFromJson(graphResponse, out _);
             }
 
             return null;
@@ -166,7 +166,7 @@ namespace OneDriveForBusiness.FileManagement
             var graphResponse = await _authManager.GetAuthenticatedRequestHelper().SendGetRequestAsync(Utilities.Endpoints.DriveFileByIdEndpoint(folderId));
 
             // if no response, return false. otherwise check response type
-            return !string.IsNullOrEmpty(graphResponse) && OneDriveFile.CreateFileObjectFromJson(graphResponse, out bool isFolderType).IsFolderType;
+            return !string.IsNullOrEmpty(graphResponse) && OneDriveFile.CreateFileObjectFromJson(graphResponse, out _).IsFolderType;
         }
 
         public async Task<OneDriveFile> GetFileByNameAsync(string folderId, string fileName)
@@ -175,7 +175,7 @@ namespace OneDriveForBusiness.FileManagement
 
             if (!string.IsNullOrEmpty(graphResponse))
             {
-                return OneDriveFile.CreateFileObjectFromJson(graphResponse, out bool isFolderType);
+                return OneDriveFile.CreateFileObjectFromJson(graphResponse, out _);
             }
 
             return null;
