@@ -7,11 +7,11 @@ namespace OneDriveForBusiness.Utilities
         #region OAuth
         private const string AuthenticationEndpoint = "https://login.microsoftonline.com/common/v2.0";
         public static readonly string LoginUrl = $"{AuthenticationEndpoint}/authorize?" +
-                                                 $"client_id=YOUR_CLIENT_ID" +
-                                                 $"&response_type=code" +
-                                                 $"&redirect_uri=https://localhost:44315/" +
-                                                 $"&response_mode=query" +
-                                                 $"&prompt=consent";
+                                                 $"client_id={Constants.ClientId}" +
+                                                 "&response_type=code" +
+                                                 $"&redirect_uri={Constants.RedirectUrl}" +
+                                                 "&response_mode=query" +
+                                                 "&prompt=consent";
         #endregion
 
         #region Graph

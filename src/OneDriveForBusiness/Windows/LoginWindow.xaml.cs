@@ -26,10 +26,10 @@ namespace OneDriveForBusiness.Windows
         private void OnNavigating(object sender, System.Windows.Navigation.NavigatingCancelEventArgs e)
         {
             var redirUrl = e.Uri.ToString();
-            if (redirUrl.StartsWith("https://localhost:44315/"))
+            if (redirUrl.StartsWith(Constants.RedirectUrl))
             {
                 var query = HttpUtility.ParseQueryString(redirUrl);
-                AuthorizationCode = query["https://localhost:44315/?code"];
+                AuthorizationCode = query[Constants.RedirectUrl + "?code"];
                 Close();
             }
         }
