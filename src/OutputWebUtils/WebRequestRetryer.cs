@@ -70,7 +70,7 @@ namespace OutputWebUtils
                     // So, the master thread doesn't need any help zeroing the number out.
                     if (!isLastTry)
                     {                        
-                        await Task.Delay((int)((1 << tries) * 1000 + new Random().Next(1001)), cancelToken).ContinueWith(delay => { }); // times in ms. A cancelled wait ends in the null return below.
+                        await Task.Delay((1 << tries) * 1000 + new Random().Next(1001), cancelToken).ContinueWith(delay => { }); // times in ms. A cancelled wait ends in the null return below.
                     }
                 }
                 catch (TaskCanceledException)
@@ -78,7 +78,7 @@ namespace OutputWebUtils
                     // User can request cancel.
                     if (!(cancelToken.IsCancellationRequested || isLastTry))
                     {
-                        await Task.Delay((int)((1 << tries) * 1000 + new Random().Next(1001)), cancelToken).ContinueWith(delay => { });
+                        await Task.Delay((1 << tries) * 1000 + new Random().Next(1001), cancelToken).ContinueWith(delay => { });
                     }
                 }
                 catch 
