@@ -184,6 +184,6 @@ namespace OneDriveForBusiness
 
             return dialogResult;
         }
+        #endregion
     }
-    #endregion
 }
