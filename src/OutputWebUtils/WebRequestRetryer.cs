@@ -31,18 +31,6 @@ namespace OutputWebUtils
         }
 
         /// <summary>
-        /// Async Wrapper for DoRequestAsync, which uses Func argument rather than a Task arguement.
-        /// The task is made once, so every retry awaits the same result; pass a Func to have the request made anew for each retry.
-        /// </summary>
-        /// <param name="request">The web request to be made.</param>
-        /// <param name="cancelToken">Cancellation Token the retries will watch to stop waiting.</param>
-        /// <returns>An HttpResponseMessage from the server.</returns>
-        public static async Task<HttpResponseMessage> DoRequestAsync(Task<HttpResponseMessage> request, CancellationToken cancelToken)
-        {
-            return await DoRequestAsync(async () => { return await request; }, cancelToken);
-        }
-
-        /// <summary>
         /// Performs an asyncronous web request, and if it throws a transient exception,
         /// implements an expotienial backoff retry, up to MaxRetries, waiting up to 2^(MaxRetries - 1) seconds.
         /// Also offers a chance for an end user to cancel the request when running on main thread through CancellationToken.
